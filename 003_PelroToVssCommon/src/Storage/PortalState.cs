@@ -1,0 +1,7 @@
+namespace PelroTo.Vss.Common.Storage
+{
+    public enum PortalState
+    {
+        Online
+    }
+}
