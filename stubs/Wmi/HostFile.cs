@@ -62,7 +62,7 @@ namespace System.Management
         {
             Change(instance.Namespace, (document, space) =>
             {
-                var element = Write(new XElement("Instance"), instance);
+                var element = Write("Instance", null, instance);
                 if (instance.Stored == null)
                 {
                     space.Add(element);
@@ -213,40 +213,27 @@ namespace System.Management
             }
         }
 
-        private static XElement Write(XElement element, ManagementBaseObject instance)
+        private static XElement Write(string tag, string name, ManagementBaseObject instance)
         {
-            element.Add(new XAttribute("Class", instance.ClassName));
-            foreach (var property in instance.Properties.Where(p => p.Value != null))
-            {
-                element.Add(WriteValue(property.Key, property.Value));
-            }
-            return element;
+            return new XElement(tag, name == null ? null : new XAttribute("Name", name), new XAttribute("Class", instance.ClassName),
+                instance.Properties.Where(p => p.Value != null).Select(p => WriteValue(p.Key, p.Value)));
         }
 
         private static XElement WriteValue(string name, object value)
         {
-            XElement element;
             if (value is ManagementBaseObject embedded)
             {
-                element = Write(new XElement("Object"), embedded);
+                return Write("Object", name, embedded);
             }
-            else if (value is ManagementBaseObject[] array)
+            if (value is ManagementBaseObject[] array)
             {
-                element = new XElement("Array", array.Select(o => Write(new XElement("Object"), o)));
+                return new XElement("Array", new XAttribute("Name", name), array.Select(o => Write("Object", null, o)));
             }
-            else if (value is byte[] bytes)
+            if (value is byte[] bytes)
             {
-                element = new XElement("Bytes", String.Join(":", bytes.Select(b => b.ToString("x2"))));
+                return Value("Bytes", name, String.Join(":", bytes.Select(b => b.ToString("x2"))));
             }
-            else
-            {
-                element = new XElement(value.GetType().Name, Convert.ToString(value, CultureInfo.InvariantCulture));
-            }
-            if (name != null)
-            {
-                element.AddFirst(new XAttribute("Name", name));
-            }
-            return element;
+            return Value(value.GetType().Name, name, Convert.ToString(value, CultureInfo.InvariantCulture));
         }
 
         private static XElement Value(string type, string name, string value)
