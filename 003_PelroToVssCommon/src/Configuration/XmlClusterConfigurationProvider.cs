@@ -25,7 +25,7 @@ namespace PelroTo.Vss.Common.Configuration
             FilePath = filePath;
         }
 
-        public string FilePath { get; }
+        private string FilePath { get; }
 
         #region IClusterConfigurationProvider
 
@@ -35,7 +35,8 @@ namespace PelroTo.Vss.Common.Configuration
             {
                 lock (FileLock)
                 {
-                    return Load().Root.Elements("Cluster").Select(e => FromElement(e)).ToList().AsEnumerable();
+                    Load(out var clusters);
+                    return clusters.AsEnumerable();
                 }
             });
         }
@@ -46,8 +47,8 @@ namespace PelroTo.Vss.Common.Configuration
             {
                 lock (FileLock)
                 {
-                    var document = Load();
-                    if (document.Root.Elements("Cluster").Any(e => (string)e.Element("ClusterId") == configuration.ClusterId))
+                    var document = Load(out var clusters);
+                    if (clusters.Any(c => c.ClusterId == configuration.ClusterId))
                     {
                         return false;
                     }
@@ -65,7 +66,7 @@ namespace PelroTo.Vss.Common.Configuration
             {
                 lock (FileLock)
                 {
-                    var document = Load();
+                    var document = Load(out _);
                     document.Root.Elements("Cluster").Where(e => (string)e.Element("ClusterId") == clusterId).Remove();
                     Save(document);
                 }
@@ -103,12 +104,12 @@ namespace PelroTo.Vss.Common.Configuration
         /// renamed with an .invalid extension and replaced by an empty store before the failure is
         /// reported.
         /// </summary>
-        private XDocument Load()
+        private XDocument Load(out List<ClusterConfiguration> clusters)
         {
             try
             {
                 var document = XDocument.Load(FilePath);
-                document.Root.Elements("Cluster").Select(e => FromElement(e)).ToList();
+                clusters = document.Root.Elements("Cluster").Select(e => FromElement(e)).ToList();
                 return document;
             }
             catch (Exception ex)
