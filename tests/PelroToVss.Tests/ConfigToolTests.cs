@@ -91,5 +91,25 @@ namespace PelroToVss.Tests
             Assert.Empty(_clusterSet.Clusters);
             Assert.Empty(await _store.GetClusterConfigurationsAsync());
         }
+
+        [Fact]
+        public async Task ANewClusterWithAListedIdIsRefusedAndShownInvalid()
+        {
+            var configuration = _cluster.Configuration();
+            configuration.ClusterId = _cluster.ClusterId;
+            configuration.ClusterName = _cluster.ClusterName;
+            await _store.AddClusterConfigurationAsync(configuration);
+            await _clusterSet.LoadClustersAsync();
+            var duplicate = new ClusterViewModel(_cluster.Configuration(), _clusterSet, this, this);
+            _clusterSet.SelectedCluster = duplicate;
+
+            // The error text itself is a WPF resource, which cannot be looked up here.
+            await ((IAsyncCommand)duplicate.SaveClusterCommand).ExecuteAsync(null);
+
+            Assert.Equal(StorageClusterState.Invalid, duplicate.State);
+            Assert.Null(duplicate.ClusterId);
+            Assert.Single(_clusterSet.Clusters);
+            Assert.Single(await _store.GetClusterConfigurationsAsync());
+        }
     }
 }

@@ -170,7 +170,10 @@ namespace PelroTo.Vss.ConfigTool.ViewModel
             if (propertyChangedEventArgs.PropertyName.Equals(nameof(ClusterViewModel.IsConnecting)))
                 OnPropertyChanged(nameof(RemoveEnabled));
             if (propertyChangedEventArgs.PropertyName.Equals(nameof(ClusterViewModel.ClusterId)))
+            {
                 OnPropertyChanged(nameof(AddEnabled));
+                OnPropertyChanged(nameof(RemoveEnabled));
+            }
         }
 
         private void ClusterViewModelOnPropertyChanged(object sender, PropertyChangedEventArgs propertyChangedEventArgs)

@@ -421,10 +421,12 @@ namespace PelroTo.Vss.ConfigTool.ViewModel
                         {
                             if (ParentViewModel.Clusters.Any(c => string.Equals(c.ClusterId, newConfig.ClusterId)))
                             {
+                                State = StorageClusterState.Invalid;
                                 ErrorMessage = GetResource<string>("ErrorDuplicateCluster");
                                 saveChanges = false;
                                 // This only leaves the lambda. The model and snapshot stay
-                                // unchanged, and saveChanges is false, so nothing is saved.
+                                // unchanged, the duplicate error is shown, and saveChanges is
+                                // false, so nothing is saved.
                                 return;
                             }
                         }
