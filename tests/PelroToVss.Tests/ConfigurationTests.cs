@@ -73,6 +73,16 @@ namespace PelroToVss.Tests
         }
 
         [Fact]
+        public void AConfigurationWithUnsetFieldsEqualsNoOther()
+        {
+            var withoutPassword = Cluster("a", "one");
+            withoutPassword.Password = null;
+
+            Assert.False(new ClusterConfiguration().Equals(Cluster("a", "one")));
+            Assert.False(withoutPassword.Equals(Cluster("a", "one")));
+        }
+
+        [Fact]
         public void WithoutCreateAMissingFileGivesNoStore()
         {
             Assert.Null(ConfigUtils.GetV2ConfigurationProvider(false, NewFile, _container));

@@ -47,10 +47,12 @@ namespace PelroToVss.Tests
 
         private readonly string _hostFile = Path.Combine(Path.GetTempPath(), "pelroto-wmi-" + Guid.NewGuid().ToString("N") + ".xml");
         private readonly WindowsSystem _system = new WindowsSystem();
+        private readonly Cluster _standIn;
         private readonly StorageCluster _cluster;
 
         public WindowsSystemTests(Cluster cluster)
         {
+            _standIn = cluster;
             _cluster = StorageCluster.CreateAsync(cluster.Configuration()).Result;
             Environment.SetEnvironmentVariable("WMI_HOST_FILE", _hostFile);
             Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", "local:" + Path.Combine(Path.GetTempPath(), "pelroto-eventlog"));
@@ -136,6 +138,22 @@ namespace PelroToVss.Tests
             Assert.Equal("127.0.0.1", Property(sendTargetPortal, "PortalAddress"));
             Assert.Equal(Hba, Property(sendTargetPortal, "InitiatorName"));
             Assert.Equal(new[] { Volume1, Volume2 }, Instances("MSiSCSIInitiator_SessionClass").Select(s => Property(s, "TargetName")).OrderBy(n => n));
+        }
+
+        [Fact]
+        public async Task APortalClusterWithoutVolumesIsSkipped()
+        {
+            var initiators = (await _system.GetHostInitiatorsAsync()).ToArray();
+            var otherCluster = await StorageCluster.CreateAsync(_standIn.Configuration());
+            var portals = new PortalBase[]
+            {
+                new IscsiPortal(otherCluster, IPAddress.Parse("127.0.0.6"), 3260),
+                new IscsiPortal(_cluster, IPAddress.Loopback, 3260)
+            };
+
+            await _system.ValidateConnectVolumesAsync(new[] { new StorageVolume(_cluster, Volume1) }, initiators, portals);
+
+            Assert.Equal(new[] { Volume1 }, Instances("MSiSCSIInitiator_SessionClass").Select(s => Property(s, "TargetName")));
         }
 
         [Fact]

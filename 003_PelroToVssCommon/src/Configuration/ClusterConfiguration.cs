@@ -34,14 +34,15 @@ namespace PelroTo.Vss.Common.Configuration
 				return false;
 			}
 
-			// ClusterId, ClusterName, MvipAddress and Username must be non-null on this instance,
-			// since Equals is called on them directly. SnapshotPrefix and ClonePrefix do not
+			// Unset fields compare equal only to unset fields. SnapshotPrefix and ClonePrefix do not
 			// affect equality.
-			return ClusterId.Equals(objConfig.ClusterId) &&
-			       ClusterName.Equals(objConfig.ClusterName) &&
-			       MvipAddress.Equals(objConfig.MvipAddress) &&
-			       Username.Equals(objConfig.Username) &&
-			       EncryptionUtilities.SecureEquals(Password, objConfig.Password);
+			return string.Equals(ClusterId, objConfig.ClusterId) &&
+			       string.Equals(ClusterName, objConfig.ClusterName) &&
+			       string.Equals(MvipAddress, objConfig.MvipAddress) &&
+			       string.Equals(Username, objConfig.Username) &&
+			       (Password == null || objConfig.Password == null
+			           ? Password == objConfig.Password
+			           : EncryptionUtilities.SecureEquals(Password, objConfig.Password));
 
 		}
 

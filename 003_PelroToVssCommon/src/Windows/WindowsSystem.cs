@@ -68,8 +68,7 @@ namespace PelroTo.Vss.Common.Windows
             var allIscsiPortalGroups = await IscsiManager.GetIscsiSendTargetPortalsAsync();
 
             var iscsiByCluster = portals.GroupBy(v => v.ParentCluster);
-            // Every portal cluster must also have volumes, or the lookup by cpb.Key further down
-            // throws KeyNotFoundException.
+            // A portal cluster without volumes is skipped when the volumes are logged in.
             var volumesByClusterSerial = volumes.GroupBy(v => v.ParentCluster).ToDictionary(vg => vg.Key);
 
             var discoveryPerformed = false;
@@ -102,7 +101,8 @@ namespace PelroTo.Vss.Common.Windows
                 var targetAddresses = cpb.Select(p => p.PortalAddress.ToString()).ToArray();
                 IscsiSendTargetPortal[] sendTargetPortalsByCluster =
                     allIscsiPortalGroups.Where(p => targetAddresses.Contains(p.PortalAddress, StringComparer.InvariantCultureIgnoreCase)).ToArray();
-                var volumeGroup = volumesByClusterSerial[cpb.Key];
+                if (!volumesByClusterSerial.TryGetValue(cpb.Key, out var volumeGroup))
+                    continue;
 
                 foreach (var volume in volumeGroup)
                 {

@@ -178,13 +178,15 @@ namespace PelroTo.Vss.Common.Windows.Wmi
         public string TargetName => WmiInstance["TargetName"] as string;
 
         /// <summary>
-        /// Logs this session out through WMI; the return value of InvokeMethod is not checked.
+        /// Logs this session out through WMI; a failure status from the initiator throws.
         /// </summary>
         public void Logout()
         {
             var managementObject = (ManagementObject)WmiInstance;
             ManagementBaseObject inParameters = managementObject.GetMethodParameters("Logout");
-            managementObject.InvokeMethod("Logout", inParameters, null);
+            var returnValue = (uint)managementObject.InvokeMethod("Logout", inParameters, null)["ReturnValue"];
+            if (returnValue != 0)
+                throw new ApplicationException(String.Format("Unable to log out of iSCSI target {0}: status {1}", TargetName, returnValue));
         }
     }
 }
