@@ -47,6 +47,15 @@ namespace PelroToVss.Tests
 
         void IExceptionService.LogUnhandledExceptionAndTerminate(Exception ex) => _messages.Add(ex.ToString());
 
+        private async Task StoreTheClusterAndLoadAsync()
+        {
+            var configuration = _cluster.Configuration();
+            configuration.ClusterId = _cluster.ClusterId;
+            configuration.ClusterName = _cluster.ClusterName;
+            await _store.AddClusterConfigurationAsync(configuration);
+            await _clusterSet.LoadClustersAsync();
+        }
+
         [Fact]
         public async Task ASavedNewClusterLandsInTheStoreAndTheList()
         {
@@ -73,12 +82,7 @@ namespace PelroToVss.Tests
         [Fact]
         public async Task StoredClustersAreLoadedConnectedAndRemoved()
         {
-            var configuration = _cluster.Configuration();
-            configuration.ClusterId = _cluster.ClusterId;
-            configuration.ClusterName = _cluster.ClusterName;
-            await _store.AddClusterConfigurationAsync(configuration);
-
-            await _clusterSet.LoadClustersAsync();
+            await StoreTheClusterAndLoadAsync();
 
             var cluster = Assert.Single(_clusterSet.Clusters);
             Assert.Equal(StorageClusterState.Valid, cluster.State);
@@ -95,11 +99,7 @@ namespace PelroToVss.Tests
         [Fact]
         public async Task ANewClusterWithAListedIdIsRefusedAndShownInvalid()
         {
-            var configuration = _cluster.Configuration();
-            configuration.ClusterId = _cluster.ClusterId;
-            configuration.ClusterName = _cluster.ClusterName;
-            await _store.AddClusterConfigurationAsync(configuration);
-            await _clusterSet.LoadClustersAsync();
+            await StoreTheClusterAndLoadAsync();
             var duplicate = new ClusterViewModel(_cluster.Configuration(), _clusterSet, this, this);
             _clusterSet.SelectedCluster = duplicate;
 
