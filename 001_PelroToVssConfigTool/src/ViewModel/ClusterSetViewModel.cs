@@ -78,9 +78,9 @@ namespace PelroTo.Vss.ConfigTool.ViewModel
                 var clusterConfigurations = await Model.GetClusterConfigurationsAsync();
                 foreach (var clusterConfiguration in clusterConfigurations)
                 {
-                    var cluserViewModel = new ClusterViewModel(clusterConfiguration, this, ExceptionService, MessageService);
-                    cluserViewModel.PropertyChanged += ClusterViewModelOnPropertyChanged;
-                    Clusters.Add(cluserViewModel);
+                    var clusterViewModel = new ClusterViewModel(clusterConfiguration, this, ExceptionService, MessageService);
+                    clusterViewModel.PropertyChanged += ClusterViewModelOnPropertyChanged;
+                    Clusters.Add(clusterViewModel);
                 }
                 // Refreshes state only after every stored cluster has been added.
                 await RefreshAsync();

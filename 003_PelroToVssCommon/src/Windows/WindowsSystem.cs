@@ -4,6 +4,7 @@ namespace PelroTo.Vss.Common.Windows
     using PelroTo.Vss.Common.Tracing;
     using PelroTo.Vss.Common.Windows.Wmi;
     using System;
+    using System.Collections.Generic;
     using System.Linq;
     using System.Net;
     using System.Net.Sockets;
@@ -15,9 +16,9 @@ namespace PelroTo.Vss.Common.Windows
     /// </summary>
     public class WindowsSystem : IWindowsSystem
     {
-        public async Task<System.Collections.Generic.IEnumerable<InitiatorBase>> GetHostInitiatorsAsync()
+        public async Task<IEnumerable<InitiatorBase>> GetHostInitiatorsAsync()
         {
-            var initiators = new System.Collections.Generic.List<InitiatorBase>();
+            var initiators = new List<InitiatorBase>();
             var fcTask = FcManager.GetFibreChannelInitiatorsAsync();
             var iscsiTask = IscsiManager.GetIscsiInitiatorsAsync();
             // Both initiator queries run at once; Result is read only after WhenAll, so neither
@@ -35,13 +36,13 @@ namespace PelroTo.Vss.Common.Windows
             if (portals == null) throw new ArgumentNullException(nameof(portals));
 
             var iscsiInitiators = initiators.OfType<IscsiInitiator>().ToArray();
-            var iscsiTargets = portals.OfType<Storage.IscsiPortal>().ToArray();
+            var iscsiPortals = portals.OfType<Storage.IscsiPortal>().ToArray();
 
             // Nothing is done unless there is at least one volume, one iSCSI initiator and one
             // iSCSI portal; FC-only input returns without work.
-            if (volumes.Length > 0 && iscsiInitiators.Length > 0 && iscsiTargets.Length > 0)
+            if (volumes.Length > 0 && iscsiInitiators.Length > 0 && iscsiPortals.Length > 0)
             {
-                await this.ConnectIscsiTargetsAsync(volumes, iscsiInitiators, iscsiTargets);
+                await this.ConnectIscsiTargetsAsync(volumes, iscsiInitiators, iscsiPortals);
             }
         }
 
@@ -51,9 +52,9 @@ namespace PelroTo.Vss.Common.Windows
 
             // Every volume is disconnected one at a time before unused portals are looked up, so
             // portals whose sessions just ended count as unused.
-            foreach (var volumue in volumes)
+            foreach (var volume in volumes)
             {
-                await IscsiManager.DisconnectTargetAsync(volumue.Iqn);
+                await IscsiManager.DisconnectTargetAsync(volume.Iqn);
             }
 
             var unusedIscsiSendTargetPortals = await IscsiManager.GetUnusedSendTargetPortalsAsync();
@@ -65,23 +66,23 @@ namespace PelroTo.Vss.Common.Windows
 
         private async Task ConnectIscsiTargetsAsync(StorageVolume[] volumes, IscsiInitiator[] initiators, Storage.IscsiPortal[] portals)
         {
-            var allIscsiPortalGroups = await IscsiManager.GetIscsiSendTargetPortalsAsync();
+            var allSendTargetPortals = await IscsiManager.GetIscsiSendTargetPortalsAsync();
 
             var iscsiByCluster = portals.GroupBy(v => v.ParentCluster);
             // A portal cluster without volumes is skipped when the volumes are logged in.
-            var volumesByClusterSerial = volumes.GroupBy(v => v.ParentCluster).ToDictionary(vg => vg.Key);
+            var volumesByCluster = volumes.GroupBy(v => v.ParentCluster).ToDictionary(vg => vg.Key);
 
             var discoveryPerformed = false;
             //add missing cluster targets
-            foreach (var pbc in iscsiByCluster)
+            foreach (var clusterPortals in iscsiByCluster)
             {
-                var targetAddresses = pbc.Select(p => p.PortalAddress.ToString()).ToArray();
-                var clusterSendTargets = allIscsiPortalGroups.Where(p => targetAddresses.Contains(p.PortalAddress)).ToArray();
+                var targetAddresses = clusterPortals.Select(p => p.PortalAddress.ToString()).ToArray();
+                var clusterSendTargets = allSendTargetPortals.Where(p => targetAddresses.Contains(p.PortalAddress)).ToArray();
                 // Discovery portals are created only for a cluster with no send-target portal on
                 // any of its addresses; a cluster with even one is left as it is.
                 if (clusterSendTargets.Length == 0)
                 {
-                    await this.CreateDiscoveryPortalsAsync(initiators, pbc.ToArray());
+                    await this.CreateDiscoveryPortalsAsync(initiators, clusterPortals.ToArray());
                     discoveryPerformed = true;
                 }
             }
@@ -89,19 +90,19 @@ namespace PelroTo.Vss.Common.Windows
             // The portal list is read again only when new portals were added, so the matching
             // below sees them.
             if (discoveryPerformed)
-                allIscsiPortalGroups = await IscsiManager.GetIscsiSendTargetPortalsAsync();
+                allSendTargetPortals = await IscsiManager.GetIscsiSendTargetPortalsAsync();
 
             // The target list is refreshed before it is read, so targets found through new portals
             // are included.
             await IscsiManager.RefreshTargetListAsync();
-            PelroTo.Vss.Common.Windows.Wmi.IscsiTarget[] allTargets = await IscsiManager.GetIscsiTargetsAsync();
+            IscsiTarget[] allTargets = await IscsiManager.GetIscsiTargetsAsync();
 
-            foreach (var cpb in iscsiByCluster)
+            foreach (var clusterPortals in iscsiByCluster)
             {
-                var targetAddresses = cpb.Select(p => p.PortalAddress.ToString()).ToArray();
+                var targetAddresses = clusterPortals.Select(p => p.PortalAddress.ToString()).ToArray();
                 IscsiSendTargetPortal[] sendTargetPortalsByCluster =
-                    allIscsiPortalGroups.Where(p => targetAddresses.Contains(p.PortalAddress, StringComparer.InvariantCultureIgnoreCase)).ToArray();
-                if (!volumesByClusterSerial.TryGetValue(cpb.Key, out var volumeGroup))
+                    allSendTargetPortals.Where(p => targetAddresses.Contains(p.PortalAddress, StringComparer.InvariantCultureIgnoreCase)).ToArray();
+                if (!volumesByCluster.TryGetValue(clusterPortals.Key, out var volumeGroup))
                     continue;
 
                 foreach (var volume in volumeGroup)
@@ -111,14 +112,14 @@ namespace PelroTo.Vss.Common.Windows
                     // path; one success is enough to count the volume as connected.
                     foreach (var portal in sendTargetPortalsByCluster)
                     {
-                        PelroTo.Vss.Common.Windows.Wmi.IscsiTarget target = allTargets.FirstOrDefault(t =>
+                        IscsiTarget target = allTargets.FirstOrDefault(t =>
                             t.TargetName.Equals(volume.Iqn) &&
                             t.PortalGroups.SelectMany(pg => pg.Portals).Any(p => p.Address.Equals(portal.PortalAddress, StringComparison.InvariantCultureIgnoreCase)));
 
                         // A portal that does not list the volume's IQN stops the whole connect,
                         // not just this path.
                         if (target == null)
-                            throw new System.ApplicationException(String.Format("Unable to find an iSCSI target for IQN: {0}", volume.Iqn));
+                            throw new ApplicationException(String.Format("Unable to find an iSCSI target for IQN: {0}", volume.Iqn));
 
                         bool result = await IscsiManager.LoginTargetAsync(target, portal);
                         if (result)
@@ -127,7 +128,7 @@ namespace PelroTo.Vss.Common.Windows
 
                     if (!connected)
                     {
-                        Tracing.TraceWriter.TraceNoIscsiSessionsForTarget(volume.Iqn);
+                        TraceWriter.TraceNoIscsiSessionsForTarget(volume.Iqn);
                     }
                 }
             }
@@ -136,18 +137,18 @@ namespace PelroTo.Vss.Common.Windows
         private async Task CreateDiscoveryPortalsAsync(IscsiInitiator[] initiators, Storage.IscsiPortal[] portals)
         {
             // Only IPv4 initiator addresses are tested as source paths.
-            System.Net.IPAddress[] sourceAddresses = initiators.SelectMany(i => i.PortAddresses).Where(a => a.AddressFamily == AddressFamily.InterNetwork).ToArray();
+            IPAddress[] sourceAddresses = initiators.SelectMany(i => i.PortAddresses).Where(a => a.AddressFamily == AddressFamily.InterNetwork).ToArray();
             // ToDictionary throws if two portals in a group share one address.
-            System.Collections.Generic.Dictionary<IPAddress, Storage.IscsiPortal> destinationAddresses = portals.ToDictionary(p => p.PortalAddress);
+            Dictionary<IPAddress, Storage.IscsiPortal> destinationAddresses = portals.ToDictionary(p => p.PortalAddress);
             TraceWriter.TraceVerbose(string.Format("Testing {0} ISCSI connections...",
                 sourceAddresses.Length * destinationAddresses.Keys.Count));
             var pathResults = await PathTester.TestAllAsync(sourceAddresses, destinationAddresses.Keys.ToArray());
             TraceWriter.TraceVerbose("Finished testing ISCSI connections.");
-            pathResults.ForEach(t => Tracing.TraceWriter.TraceUsingIscsiPath(t.Item1.ToString(), t.Item2.ToString()));
+            pathResults.ForEach(t => TraceWriter.TraceUsingIscsiPath(t.Item1.ToString(), t.Item2.ToString()));
 
             foreach (var pair in pathResults)
             {
-                System.Net.IPAddress sourceAddress = pair.Item1;
+                IPAddress sourceAddress = pair.Item1;
                 var targetAddress = pair.Item2.ToString();
                 // Each reachable pair adds one send-target portal, bound to the initiator port
                 // whose address is the path's source.
@@ -155,7 +156,7 @@ namespace PelroTo.Vss.Common.Windows
                 IscsiInitiator initiator = initiators.FirstOrDefault(i => i.PortAddresses.Contains(sourceAddress));
                 // The port index is the address's position in the initiator's PortAddresses, e.g.
                 // the second address gives index 1.
-                var index = (uint)System.Array.IndexOf(initiator.PortAddresses, sourceAddress);
+                var index = (uint)Array.IndexOf(initiator.PortAddresses, sourceAddress);
                 await IscsiManager.AddSendTargetPortalAsync(targetAddress, targetPort, initiator, index);
             }
         }
