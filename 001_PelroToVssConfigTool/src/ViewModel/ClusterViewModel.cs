@@ -512,15 +512,12 @@ namespace PelroTo.Vss.ConfigTool.ViewModel
             ErrorMessage = null;
             try
             {
-                Task<StorageCluster> task = null;
-
                 LockPrivateData(() =>
                 {
                     // A fresh token source per attempt makes a cancel affect only the current
                     // connect.
                     _cancellationTokenSource = new CancellationTokenSource();
-                    task = StorageCluster.CreateAsync(Model, _cancellationTokenSource.Token);
-                    _connectionTask = task;
+                    _connectionTask = StorageCluster.CreateAsync(Model, _cancellationTokenSource.Token);
                 });
 
                 var storageCluster = await _connectionTask;

@@ -55,7 +55,7 @@ namespace PelroTo.Vss.Common.Configuration
 
 		public ClusterConfiguration Clone()
 		{
-			var cloneCfg = new ClusterConfiguration()
+			return new ClusterConfiguration()
 			{
 				ClusterId = ClusterId,
 				ClusterName = ClusterName,
@@ -65,8 +65,6 @@ namespace PelroTo.Vss.Common.Configuration
 				SnapshotPrefix = SnapshotPrefix,
 				ClonePrefix = ClonePrefix
 			};
-
-			return cloneCfg;
 		}
 
 		#endregion

@@ -39,9 +39,7 @@ namespace PelroTo.Vss.Common.Powershell
         {
             // Every cmdlet reads and writes the same "clusterinfo.xml" store through this
             // provider.
-            var v2ConfigProvider = ConfigUtils.GetV2ConfigurationProvider(true, "clusterinfo.xml", null);
-
-            return v2ConfigProvider;
+            return ConfigUtils.GetV2ConfigurationProvider(true, "clusterinfo.xml", null);
         }
     }
 }

@@ -41,7 +41,7 @@ namespace PelroTo.Vss.Common.Powershell
                 {
                     // Force skips only the extra confirmation prompt; ShouldProcess still honours
                     // -WhatIf and -Confirm.
-                    if ((bool)this.Force || ShouldContinue(String.Empty, String.Empty))
+                    if (this.Force || ShouldContinue(String.Empty, String.Empty))
                     {
                         RunSync(() => configProvider.RemoveClusterConfigurationAsync(this.ClusterId));
                     }
